@@ -209,7 +209,7 @@ public static class BypassProfiles {
         var def = bases.FirstOrDefault(x => x.Country == country && x.Domains.Count > 0);
         if (def is not null) return new Offer(OfferKind.CreateBase, country, def.Name, def);
         // No base: is this device stuck on another country's list?
-        if (active.Length > 0) {
+        if (!string.IsNullOrEmpty(active)) {
             var activeCountry = bases.FirstOrDefault(x =>
                     string.Equals(x.Name, active, StringComparison.OrdinalIgnoreCase))?.Country
                 ?? (active.Length == 2 && active.All(char.IsLetter) ? active.ToUpperInvariant() : null);

@@ -21,6 +21,15 @@ internal static class Loc
     /// </summary>
     public static string F(string en, params object[] args) => string.Format(T(en), args);
 
+    // The bandwidth window's XAML binds these with x:Static; the texts are UsageUi's.
+    public static string Usage_WindowTitle => UsageUi.WindowTitle;
+    public static string Usage_Session => UsageUi.Session;
+    public static string Usage_History => UsageUi.History;
+    public static string Usage_Copy => UsageUi.Copy;
+    public static string Usage_Copy_Tip => T("Copy the list, one site and its bytes a line");
+    public static string Usage_Clear => UsageUi.Clear;
+    public static string Usage_Clear_Tip => T("Session: start this session's list from zero. History: delete the kept sessions.");
+
     /// <summary>
     /// Entries use indexer assignment, so a repeated key does not throw: the later value silently
     /// replaces the earlier one. A key must match the English literal exactly, including "…" and
@@ -241,5 +250,18 @@ internal static class Loc
         ["Cancel"] = "Отмена",
         ["VPN"] = "VPN",
         ["Phantom Tunnel — Bandwidth"] = "Phantom Tunnel — Скорость",
+        ["Session"] = "Сеанс",
+        ["History"] = "История",
+        ["Copy"] = "Копировать",
+        ["Clear"] = "Очистить",
+        ["Connected, but the tunnel reports no statistics."] = "Подключено, но туннель не сообщает статистику.",
+        ["Waiting for the tunnel…"] = "Ждём туннель…",
+        ["Cleared."] = "Очищено.",
+        ["Clear usage"] = "Очистить расход",
+        ["Clear the list of sites shown? This cannot be undone."] = "Очистить показанный список сайтов? Отменить это нельзя.",
+        ["Copied."] = "Скопировано.",
+        ["Copy the list, one site and its bytes a line"] = "Скопировать список: по сайту и его байтам на строку",
+        ["Session: start this session's list from zero. History: delete the kept sessions."]
+            = "Сеанс: начать список этого сеанса с нуля. История: удалить сохранённые сеансы.",
     };
 }
