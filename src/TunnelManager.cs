@@ -85,8 +85,8 @@ namespace PhantomTunnel
                 LogLineReceived?.Invoke(this, "Checking session…");
                 try
                 {
-                    await AuthService.FetchConfigAsync(_config.Server, trustSelfSigned: true,
-                        authProxyPort: _config.EffectiveAuthProxyPort(), skipVerify: _config.TlsSkipVerify, network: null,
+                    await AuthService.FetchConfigAsync(_config.Server, tls: true,
+                        authProxyPort: _config.EffectiveAuthProxyPort(), tlsSkipVerify: _config.TlsSkipVerify, reality: null,
                         token: _config.Token);
                 }
                 catch (Exception ex) when (AuthService.IsUnauthorized(ex))
