@@ -248,6 +248,9 @@ app.MapPost("/join", (HttpContext ctx) =>
     }
 });
 
+// A front page, so a reach check has a page to open here.
+app.MapGet("/", () => Results.Text("Phantom Tunnel auth proxy stand-in"));
+
 app.MapGet("/v1/servers", (HttpContext ctx) => Ok(new JsonObject
 {
     ["servers"] = new JsonArray(
