@@ -61,7 +61,7 @@ public static class GoogleAuthService
                 var target = requestLine.Split(' ').ElementAtOrDefault(1) ?? "";
                 query = target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : "";
                 var page = Encoding.UTF8.GetBytes(
-                    "<html><body>You can close this window and return to Phantom Tunnel.</body></html>");
+                    "<html><body>" + Loc.T("You can close this window and return to Phantom Tunnel.") + "</body></html>");
                 var head = Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {page.Length}\r\nConnection: close\r\n\r\n");
                 await stream.WriteAsync(head, cts.Token);

@@ -260,6 +260,7 @@ internal static class Loc
         ["Clear usage"] = "Очистить расход",
         ["Clear the list of sites shown? This cannot be undone."] = "Очистить показанный список сайтов? Отменить это нельзя.",
         ["Copied."] = "Скопировано.",
+        ["You can close this window and return to Phantom Tunnel."] = "Можно закрыть это окно и вернуться в Phantom Tunnel.",
         ["Copy the list, one site and its bytes a line"] = "Скопировать список: по сайту и его байтам на строку",
         ["Session: start this session's list from zero. History: delete the kept sessions."]
             = "Сеанс: начать список этого сеанса с нуля. История: удалить сохранённые сеансы.",

@@ -71,6 +71,7 @@ public sealed class TunnelConfig
     public string BootSource { get; set; } = "";
 
     /// <summary>A token or a key session.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public bool HasSession => !string.IsNullOrWhiteSpace(Token) || KeySession;
 
     public string EffectiveAuthProxyPort() =>

@@ -35,12 +35,6 @@ static class AccessRoutes
             return null;
         }
 
-        JsonObject InviteJson(Invite i) => new()
-        {
-            ["token"] = i.Token, ["name"] = i.Name, ["grantHours"] = i.GrantHours, ["sku"] = i.Sku,
-            ["expiresAt"] = i.ExpiresAt, ["networkId"] = i.NetworkId,
-        };
-
         Route("POST", "/access/invites", (ctx, u, b) =>
         {
             if (Sku(S(b, "sku")) is not { } sku) return Error(400, "unknown sku");
@@ -54,10 +48,10 @@ static class AccessRoutes
                 PayFrom = payFrom, HeldMinor = payFrom == "wallet" ? sku.PriceMinor : 0,
             };
             state.Invites[invite.Token] = invite;
-            return Ok(InviteJson(invite));
+            return Ok(invite.Json());
         });
         Route("GET", "/access/invites", (ctx, u, b) =>
-            Ok(new JsonArray(state.Invites.Values.Where(i => i.OwnerId == u.Id).Select(i => (JsonNode)InviteJson(i)).ToArray())));
+            Ok(new JsonArray(state.Invites.Values.Where(i => i.OwnerId == u.Id).Select(i => (JsonNode)i.Json()).ToArray())));
         Route("DELETE", "/access/invites/{token}", (ctx, u, b) =>
         {
             if (!state.Invites.TryGetValue(Arg(ctx, "token"), out var i) || i.OwnerId != u.Id) return Error(404, "no such invite");

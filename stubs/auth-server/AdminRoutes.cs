@@ -18,21 +18,15 @@ static class AdminRoutes
                 lock (state.Gate) return handler(ctx, b);
             });
         string Arg(HttpContext ctx, string name) => ctx.Request.RouteValues[name]?.ToString() ?? "";
-        JsonObject InviteJson(Invite i) => new()
-        {
-            ["token"] = i.Token, ["name"] = i.Name, ["grantHours"] = i.GrantHours, ["sku"] = i.Sku,
-            ["expiresAt"] = i.ExpiresAt, ["networkId"] = i.NetworkId,
-        };
-
         Route("POST", "/admin/invites", (ctx, b) =>
         {
             if (b["grantHours"] is not JsonValue v || !v.TryGetValue<double>(out var hours) || hours < 0)
                 return Error(400, "grantHours required");
             var invite = new Invite { Name = S(b, "name"), GrantHours = hours };
             state.Invites[invite.Token] = invite;
-            return Ok(InviteJson(invite));
+            return Ok(invite.Json());
         });
-        Route("GET", "/admin/invites", (ctx, b) => Ok(new JsonArray(state.Invites.Values.Select(i => (JsonNode)InviteJson(i)).ToArray())));
+        Route("GET", "/admin/invites", (ctx, b) => Ok(new JsonArray(state.Invites.Values.Select(i => (JsonNode)i.Json()).ToArray())));
         Route("DELETE", "/admin/invites/{token}", (ctx, b) =>
             state.Invites.Remove(Arg(ctx, "token")) ? Ok(new JsonObject()) : Error(404, "no such invite"));
         Route("GET", "/admin/authorized-keys", (ctx, b) => Ok(new JsonArray(state.AuthorizedKeys.Values

@@ -50,6 +50,12 @@ sealed class Invite
     public long OwnerId;
     public string PayFrom = "";
     public long HeldMinor;
+
+    public JsonObject Json() => new()
+    {
+        ["token"] = Token, ["name"] = Name, ["grantHours"] = GrantHours, ["sku"] = Sku,
+        ["expiresAt"] = ExpiresAt, ["networkId"] = NetworkId,
+    };
 }
 
 sealed class Checkout

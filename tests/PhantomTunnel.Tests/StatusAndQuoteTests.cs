@@ -42,6 +42,17 @@ public class StatusAndQuoteTests
     }
 
     [Fact]
+    public void A_newer_client_version_is_remembered_and_an_older_one_does_not_replace_it()
+    {
+        Assert.Equal(ChatClientFacts.Version(), UpdateChecker.OwnBuild().ToString());
+        UpdateChecker.RememberFrom(JsonNode.Parse("{\"client_version\":\"v99.1.0\"}") as JsonObject);
+        UpdateChecker.RememberFrom(JsonNode.Parse("{\"clientVersion\":\"2.0.0\"}") as JsonObject);
+        UpdateChecker.RememberFrom(JsonNode.Parse("{\"clientVersion\":7}") as JsonObject);
+        Assert.Equal(new Version(99, 1, 0), UpdateChecker.Newest);
+        Assert.True(UpdateChecker.UpdateAvailable);
+    }
+
+    [Fact]
     public void Checkout_keys_and_pay_countries_are_normalised()
     {
         Assert.Equal("time|week|0|bank|B1", AccessApiService.CheckoutKey(true, "week", 999, " Bank ", " B1 "));
