@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace PhantomTunnel;
 
 /// <summary>Remembers the password per email in the data folder, protected for the current
-/// Windows user with the data protection API.</summary>
+/// Windows user with the data protection API; off Windows nothing is kept.</summary>
 internal static class CredentialStore
 {
     static readonly object Gate = new();
@@ -17,6 +17,7 @@ internal static class CredentialStore
     /// <summary>The saved password for email, or null when there is none or it cannot be read.</summary>
     public static Task<string?> TryLoadAsync(string email) => Task.Run(() =>
     {
+        if (!OperatingSystem.IsWindows()) return null;
         try
         {
             if (!Read().TryGetValue(Key(email), out var sealedText)) return null;
@@ -29,6 +30,7 @@ internal static class CredentialStore
     /// <summary>Keeps the password for email; a failure leaves nothing saved and is only logged.</summary>
     public static void Save(string email, string password)
     {
+        if (!OperatingSystem.IsWindows()) return;
         try
         {
             var sealedText = Convert.ToBase64String(ProtectedData.Protect(
