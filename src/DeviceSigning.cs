@@ -41,14 +41,12 @@ internal static class DeviceSigning
         {
             var key = IdentityKey();
             var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var sig = key.Sign(Encoding.UTF8.GetBytes(SignedText(method, uri.PathAndQuery, ts, body)));
+            var hash = Convert.ToHexString(SHA256.HashData(body ?? [])).ToLowerInvariant();
+            var sig = key.Sign(Encoding.UTF8.GetBytes($"{method.ToUpperInvariant()}\n{uri.PathAndQuery}\n{ts}\n{hash}"));
             return $"{key.PublicKeyHex}.{ts}.{Convert.ToBase64String(sig)}";
         }
         catch (Exception) { return null; }
     }
-
-    static string SignedText(string method, string pathAndQuery, long ts, byte[]? body) =>
-        $"{method.ToUpperInvariant()}\n{pathAndQuery}\n{ts}\n{Convert.ToHexString(SHA256.HashData(body ?? [])).ToLowerInvariant()}";
 
     /// <summary>Owner-only access: an ACL for the current user alone on Windows, mode 600 elsewhere.</summary>
     public static void RestrictToOwner(string path)

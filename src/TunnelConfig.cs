@@ -3,9 +3,6 @@ namespace PhantomTunnel;
 /// <summary>Everything the app keeps between runs; ConfigStore reads and writes it as JSON.</summary>
 public sealed class TunnelConfig
 {
-    /// <summary>The auth proxy's port when none is set.</summary>
-    public const string DefaultAuthProxyPort = "8445";
-
     // Connection
     public string Server { get; set; } = "api2.tunnel-host.example:8446";
     public string KeyHex { get; set; } = "";
@@ -74,8 +71,9 @@ public sealed class TunnelConfig
     [System.Text.Json.Serialization.JsonIgnore]
     public bool HasSession => !string.IsNullOrWhiteSpace(Token) || KeySession;
 
+    /// <summary>AuthProxyPort, else 8445.</summary>
     public string EffectiveAuthProxyPort() =>
-        string.IsNullOrWhiteSpace(AuthProxyPort) ? DefaultAuthProxyPort : AuthProxyPort.Trim();
+        string.IsNullOrWhiteSpace(AuthProxyPort) ? "8445" : AuthProxyPort.Trim();
 
     /// <summary>"https://host:port" of the auth proxy for Server; empty without a server.</summary>
     public string EffectiveAuthURL()
