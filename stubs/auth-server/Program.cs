@@ -1,7 +1,7 @@
 // Stand-in for the server's auth proxy, not the real server: a plain ASP.NET Core app with
 // in-memory state that answers the routes the client calls (sign-in, config, console ticket,
-// chat, join, discovery, access, admin, and /bootstrap, where the pt-client stand-in relays
-// Reality requests). It listens where --urls says, over HTTP and over HTTPS with a localhost
+// chat, join, discovery, access, admin, the tunnel check the pt-client stand-in asks on connect,
+// and /bootstrap, where it relays Reality requests). It listens where --urls says, over HTTP and over HTTPS with a localhost
 // certificate it makes at start and writes to CertFile. Billing answers unpaid: a wallet starts at
 // 0 and a checkout stays pending; only the /stub/ routes, called with the admin secret, change that.
 using System.Security.Cryptography;
@@ -48,10 +48,11 @@ string Bearer(HttpContext ctx)
 string? DevicePub(HttpContext ctx) => State.VerifyDeviceHeader(ctx.Request.Headers["Phantom-Device"],
     ctx.Request.Method, ctx.Features.Get<IHttpRequestFeature>()!.RawTarget, (byte[])ctx.Items["raw"]!);
 
-// The account behind a request: its bearer token, else its bound, unrevoked device.
+// The account behind a request: its bearer token (an unknown one is refused), else its bound,
+// unrevoked device.
 User? Caller(HttpContext ctx)
 {
-    if (state.Tokens.TryGetValue(Bearer(ctx), out var id)) return state.UserById(id);
+    if (Bearer(ctx).Length > 0) return state.Tokens.TryGetValue(Bearer(ctx), out var id) ? state.UserById(id) : null;
     if (DevicePub(ctx) is { } pub && state.Devices.TryGetValue(pub, out var d) && !d.Revoked)
     {
         d.LastSeen = DateTimeOffset.UtcNow;
@@ -260,6 +261,31 @@ app.MapGet("/v1/servers", (HttpContext ctx) => Ok(new JsonObject
 
 AccessRoutes.Map(app, state, Body, Caller);
 AdminRoutes.Map(app, state, Body, IsAdmin);
+
+// The server's tunnel check, which the pt-client stand-in asks on connect: the token's account,
+// else the signing key as a guest key or as a bound device. Refusals are in the core's own words.
+app.MapPost("/v1/tunnel/check", (HttpContext ctx) =>
+{
+    var b = Body(ctx);
+    lock (state.Gate)
+    {
+        var pub = DevicePub(ctx);
+        if (B(b, "guestKey"))
+            return pub != null && state.AuthorizedKeys.TryGetValue(pub, out var k)
+                && (k.ExpiresAt == "never" || DateTimeOffset.Parse(k.ExpiresAt) > DateTimeOffset.UtcNow)
+                ? Ok(new JsonObject()) : Error(403, "access revoked");
+        User? u = null;
+        if (S(b, "token").Length > 0)
+            u = state.Tokens.TryGetValue(S(b, "token"), out var id) ? state.UserById(id) : null;
+        else if (pub != null && state.Devices.TryGetValue(pub, out var d))
+        {
+            if (d.Revoked) return Error(403, "device revoked");
+            u = state.UserById(d.UserId);
+        }
+        if (u == null) return Error(401, "invalid or expired token");
+        return u.ValidUntil > DateTimeOffset.UtcNow ? Ok(new JsonObject()) : Error(403, "vpn entitlement expired");
+    }
+});
 
 // The Reality path: what pt-client relays, in the names AuthService reads there.
 app.MapPost("/bootstrap", (HttpContext ctx) =>

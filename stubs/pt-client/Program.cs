@@ -1,5 +1,6 @@
 // Stand-in for the tunnel core pt-client, not the real core: it makes no TUN device and encrypts
-// nothing. Tunnel mode (the arguments TunnelManager.BuildArgs passes) writes the HH:mm:ss-stamped
+// nothing. Tunnel mode (the arguments TunnelManager.BuildArgs passes) first asks the auth-server
+// stand-in at -auth-url whether its credential may connect, then writes the HH:mm:ss-stamped
 // log lines the app follows to -log-file, relays SOCKS5 CONNECT requests (on -socks in socks mode,
 // on a port of its own in tun mode) counting the bytes per host, and serves /status, /bandwidth,
 // /usage and /reach on -stats-addr until it is stopped. Bootstrap mode (-bootstrap, the arguments
@@ -13,6 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 
 var switches = new HashSet<string> { "-bootstrap", "-kill-switch", "-block-trackers", "-tls", "-key-first", "-tls-skip-verify", "-allow-managed-routes" };
@@ -61,20 +63,55 @@ void Log(string line)
 }
 
 // The identity the core presents: the -identity-key file (made when missing), else the -device-key file.
-string? IdentityPub()
+Ed25519PrivateKeyParameters? IdentityKey()
 {
     var path = Opt("-identity-key").Length > 0 ? Opt("-identity-key") : Opt("-device-key");
     if (path.Length == 0) return null;
     var hex = File.Exists(path) ? File.ReadAllText(path).Trim() : "";
-    if (hex.Length == 128) return hex[64..].ToLowerInvariant();
+    if (hex.Length == 128) return new Ed25519PrivateKeyParameters(Convert.FromHexString(hex[..64]));
     if (Opt("-identity-key").Length == 0) return null;
     var key = new Ed25519PrivateKeyParameters(new SecureRandom());
-    var pub = Convert.ToHexString(key.GeneratePublicKey().GetEncoded()).ToLowerInvariant();
-    File.WriteAllText(path, Convert.ToHexString(key.GetEncoded()).ToLowerInvariant() + pub);
-    return pub;
+    File.WriteAllText(path, Convert.ToHexString(key.GetEncoded()).ToLowerInvariant() + PublicHex(key));
+    return key;
 }
-if (IdentityPub() is { } identity)
-    Log($"auth: device identity {Convert.ToHexString(SHA256.HashData(Convert.FromHexString(identity)))[..10]} (active install)");
+static string PublicHex(Ed25519PrivateKeyParameters key) => Convert.ToHexString(key.GeneratePublicKey().GetEncoded()).ToLowerInvariant();
+var identity = IdentityKey();
+if (identity != null)
+    Log($"auth: device identity {Convert.ToHexString(SHA256.HashData(identity.GeneratePublicKey().GetEncoded()))[..10]} (active install)");
+
+// On connect the credential goes to the server's tunnel check at -auth-url: the token (-token-in
+// file, else -token), else the key, by signing the request (a -device-key is a guest key). A
+// refusal is logged in the server's words and ends the run.
+var token = Opt("-token-in").Length > 0 ? File.ReadAllText(Opt("-token-in")).Trim() : Opt("-token");
+try
+{
+    var body = Encoding.UTF8.GetBytes(new JsonObject
+        { ["token"] = token, ["guestKey"] = token.Length == 0 && Opt("-device-key").Length > 0 }.ToJsonString());
+    using var request = new HttpRequestMessage(HttpMethod.Post, Opt("-auth-url").TrimEnd('/') + "/v1/tunnel/check")
+        { Content = new ByteArrayContent(body) };
+    if (token.Length == 0 && identity != null)
+    {
+        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var signer = new Ed25519Signer();
+        signer.Init(true, identity);
+        var text = Encoding.UTF8.GetBytes($"POST\n{request.RequestUri!.PathAndQuery}\n{ts}\n{Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant()}");
+        signer.BlockUpdate(text, 0, text.Length);
+        request.Headers.Add("Phantom-Device", $"{PublicHex(identity)}.{ts}.{Convert.ToBase64String(signer.GenerateSignature())}");
+    }
+    using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+        { Timeout = TimeSpan.FromSeconds(20) };
+    using var answer = await http.SendAsync(request);
+    if (!answer.IsSuccessStatusCode)
+    {
+        Log("auth: " + (JsonNode.Parse(await answer.Content.ReadAsStringAsync())?["error"]?.GetValue<string>() ?? $"HTTP {(int)answer.StatusCode}"));
+        return 1;
+    }
+}
+catch (Exception ex)
+{
+    Log("auth: tunnel check failed: " + ex.Message);
+    return 1;
+}
 
 var server = Opt("-server");
 var serverHost = server.Contains(':') ? server[..server.LastIndexOf(':')] : server;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Text.Json.Nodes;
 
 namespace PhantomTunnel.Tests;
 
@@ -29,24 +30,53 @@ public class CoreTests(ServerFixture server)
         Assert.Equal(config.Key, bound.Key);
     }
 
+    /// <summary>Starts the core in socks mode for a signed-in account, as BuildArgs would, and reads
+    /// its log until it says where stats listen or it ends.</summary>
+    async Task<(Process Core, List<string> Lines)> StartCore(string token)
+    {
+        var log = Path.GetTempFileName();
+        var c = server.Config(token);
+        var psi = new ProcessStartInfo(PtClientLocator.FindBinary()!);
+        foreach (var arg in new[] { "-mode", "socks", "-server", "127.0.0.1:" + server.HttpsPort, "-key", "00", "-socks", "127.0.0.1:0",
+                     "-token", token, "-identity-key", Path.Combine(ConfigStore.DataDir, "identity.key"), "-auth-url", c.EffectiveAuthURL(),
+                     "-stats-addr", "127.0.0.1:0", "-log-file", log })
+            psi.ArgumentList.Add(arg);
+        var core = Process.Start(psi)!;
+        var lines = new List<string>();
+        for (var (i, ended) = (0, false); i < 100 && !ended && !lines.Any(l => l.Contains("stats: listening on ")); i++)
+        {
+            await Task.Delay(100);
+            ended = core.HasExited;
+            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+        }
+        return (core, lines);
+    }
+
+    [Fact]
+    public async Task A_core_for_an_account_without_paid_time_is_refused()
+    {
+        var token = (await server.SignIn(await server.NewUser())).AccessToken;
+        var (core, lines) = await StartCore(token);
+        using (core)
+        {
+            Assert.True(core.HasExited);
+            Assert.NotEqual(0, core.ExitCode);
+        }
+        Assert.Equal(LogState.Refusal.EntitlementExpired, lines.Select(LogState.RefusalForLogLine).First(r => r != null));
+    }
+
     [Fact]
     public async Task A_running_core_reports_reach_and_the_usage_it_carried()
     {
-        var log = Path.GetTempFileName();
-        var psi = new ProcessStartInfo(PtClientLocator.FindBinary()!);
-        foreach (var arg in new[] { "-mode", "socks", "-server", "127.0.0.1:" + server.HttpsPort, "-key", "00", "-socks", "127.0.0.1:0",
-                     "-identity-key", Path.Combine(ConfigStore.DataDir, "identity.key"), "-stats-addr", "127.0.0.1:0", "-log-file", log })
-            psi.ArgumentList.Add(arg);
-        using var core = Process.Start(psi)!;
+        var email = await server.NewUser();
+        var token = (await server.SignIn(email)).AccessToken;
+        await server.Stub("/stub/wallet", new JsonObject { ["email"] = email, ["amountMinor"] = 100 });
+        await AccessApiService.ExtendSelfAsync(server.Config(token).EffectiveAuthURL(), token, "day");
+        var (started, lines) = await StartCore(token);
+        using var core = started;
         try
         {
-            var lines = new List<string>();
-            for (var i = 0; i < 100 && !lines.Any(l => l.Contains("stats: listening on ")); i++)
-            {
-                await Task.Delay(100);
-                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
-            }
             Assert.Equal(TunnelState.Connected, lines.Select(LogState.StateForLogLine).First(s => s != null));
             Assert.Equal(TunnelManagerLocalAddress(), lines.Select(LogState.DeviceAddressForLogLine).First(a => a != null));
             var socks = lines.First(l => l.Contains("SOCKS5 listening on "));
