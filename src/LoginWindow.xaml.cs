@@ -34,8 +34,8 @@ public partial class LoginWindow : Window
         // Only switch from the built-in bootstrap default — never override a server the
         // user typed themselves.
         if (ServerBox.Text.Trim() != "api2.tunnel-host.example:8446") return;
-        // A discovery URL in the config (set by hand, e.g. to a local test server) replaces the
-        // built-in one.
+        // A discovery URL in the config (stored from the server's config answer at sign-in, or set
+        // by hand, e.g. to a local test server) replaces the built-in one.
         var discoveryUrl = string.IsNullOrWhiteSpace(_config.DiscoveryUrl)
             ? "http://203.0.113.10:7070/v1/servers" : _config.DiscoveryUrl;
         var discovered = await DiscoveryService.FetchFirstServerAsync(discoveryUrl, _config.Transport);

@@ -9,7 +9,7 @@ internal static class ProtocolRegistration
     public static void Ensure()
     {
         var exe = Environment.ProcessPath;
-        if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(exe)) return;
+        if (string.IsNullOrEmpty(exe)) return;
         try
         {
             using var scheme = Registry.CurrentUser.CreateSubKey(@"Software\Classes\phantomtunnel");

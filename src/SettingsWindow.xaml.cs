@@ -164,7 +164,7 @@ public partial class SettingsWindow : Window
     /// <summary>Open the Fleet Console, passing a token when one is already known; otherwise
     /// fetch a one-time ticket from the auth-proxy and put <c>#ticket=</c> in the fragment instead.
     /// A failed fetch just opens the page without either — the user can still sign in there.</summary>
-    private void OnFleetConsole(object sender, RoutedEventArgs e)
+    private async void OnFleetConsole(object sender, RoutedEventArgs e)
     {
         var url = _config.FleetConsoleUrl;
         if (string.IsNullOrEmpty(url)) return;
@@ -182,9 +182,9 @@ public partial class SettingsWindow : Window
         {
             try
             {
-                var ticket = AuthService.ConsoleTicketAsync(
+                var ticket = await AuthService.ConsoleTicketAsync(
                     _config.Server, _config.TlsEnabled,
-                    _config.EffectiveAuthProxyPort(), _config.TlsSkipVerify).GetAwaiter().GetResult();
+                    _config.EffectiveAuthProxyPort(), _config.TlsSkipVerify);
                 url += "#ticket=" + Uri.EscapeDataString(ticket);
             }
             catch

@@ -60,7 +60,11 @@ public sealed class TrayIconController : IDisposable
 
     private void OnStateChanged(object? sender, EventArgs e) => OnUi(Rebuild);
 
-    private void OnSessionExpired(object? sender, EventArgs e) => OnUi(ShowLogin);
+    private void OnSessionExpired(object? sender, EventArgs e) => OnUi(() =>
+    {
+        Rebuild();
+        ShowLogin();
+    });
 
     private void OnLanguageChanged() => OnUi(Rebuild);
 
@@ -82,8 +86,7 @@ public sealed class TrayIconController : IDisposable
     {
         var status = StatusText();
         var tip = "Phantom Tunnel — " + status;
-        // A tray tooltip holds at most 63 characters.
-        _icon.Text = tip.Length > 63 ? tip[..63] : tip;
+        _icon.Text = tip;
 
         var items = _icon.ContextMenuStrip!.Items;
         items.Clear();
@@ -157,6 +160,7 @@ public sealed class TrayIconController : IDisposable
         {
             Reconnect();
             Rebuild();
+            _sync?.SyncSoon();
         };
         w.Show();
     }
@@ -200,6 +204,7 @@ public sealed class TrayIconController : IDisposable
             await AuthService.FetchConfigAsync(_config.Server, tls: true,
                 authProxyPort: _config.EffectiveAuthProxyPort(), tlsSkipVerify: _config.TlsSkipVerify, reality: null,
                 token: _config.Token);
+            Rebuild();
         }
         catch (Exception ex) when (AuthService.IsUnauthorized(ex))
         {

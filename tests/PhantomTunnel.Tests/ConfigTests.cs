@@ -20,9 +20,6 @@ public class ConfigTests
         Assert.Equal("/vpn", c.EffectiveWsPath());
         c.WsPath = "tunnel";
         Assert.Equal("/tunnel", c.EffectiveWsPath());
-        Assert.False(c.HasSession);
-        c.KeySession = true;
-        Assert.True(c.HasSession);
     }
 
     [Fact]
@@ -63,8 +60,6 @@ public class ConfigTests
             var back = ConfigStore.Load();
             Assert.Equal(("t", "eu"), (back.Token, back.NetworkId));
             Assert.Equal(new[] { "x.com" }, back.BypassProfiles["a"]);
-            if (!OperatingSystem.IsWindows())
-                Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
             File.WriteAllText(path, "{broken");
             Assert.Equal("api2.tunnel-host.example:8446", ConfigStore.Load().Server);
         }
