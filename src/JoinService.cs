@@ -75,34 +75,42 @@ internal static class JoinService
         if (!response.IsSuccessStatusCode)
             throw new JoinException($"Join failed (HTTP {(int)response.StatusCode})");
 
-        // A reply that is valid JSON but not an object, for example an array or the null literal,
-        // is reported as a failed join.
-        if (JsonNode.Parse(body) is not JsonObject obj)
+        try
+        {
+            // A reply that is valid JSON but not an object, for example an array or the null
+            // literal, is reported as a failed join, and so is one that is not JSON or holds a
+            // field of the wrong type.
+            if (JsonNode.Parse(body) is not JsonObject obj)
+                throw new JoinException($"Join failed (HTTP {(int)response.StatusCode})");
+            var key = obj["key"]?.GetValue<string>() ?? "";
+            if (key.Length == 0) throw new JoinException("Server did not return an encryption key");
+
+            var candidates = new List<string>();
+            // A missing array gives an empty list. Null or empty entries are dropped, and the
+            // server's order is kept.
+            if (obj["servers"] is JsonArray arr)
+                foreach (var entry in arr)
+                {
+                    var candidate = entry?.GetValue<string>();
+                    if (!string.IsNullOrEmpty(candidate)) candidates.Add(candidate);
+                }
+
+            return new Result {
+                Servers = candidates,
+                Key = key,
+                Transport = obj["transport"]?.GetValue<string>() ?? "ws",
+                WsPath = obj["wsPath"]?.GetValue<string>() ?? "/vpn",
+                Tls = obj["tls"]?.GetValue<bool>() ?? true,
+                Name = obj["name"]?.GetValue<string>() ?? "",
+                ExpiresAt = obj["expiresAt"]?.GetValue<string>() ?? "",
+                NetworkId = obj["networkId"]?.GetValue<string>() ?? "",
+                CoordUrl = obj["coordURL"]?.GetValue<string>() ?? obj["coordUrl"]?.GetValue<string>() ?? "",
+                Kind = obj["kind"]?.GetValue<string>() ?? ""
+            };
+        }
+        catch (Exception ex) when (ex is not JoinException)
+        {
             throw new JoinException($"Join failed (HTTP {(int)response.StatusCode})");
-        var key = obj["key"]?.GetValue<string>() ?? "";
-        if (key.Length == 0) throw new JoinException("Server did not return an encryption key");
-
-        var candidates = new List<string>();
-        // A missing array gives an empty list. Null or empty entries are dropped, and the server's
-        // order is kept.
-        if (obj["servers"] is JsonArray arr)
-            foreach (var entry in arr)
-            {
-                var candidate = entry?.GetValue<string>();
-                if (!string.IsNullOrEmpty(candidate)) candidates.Add(candidate);
-            }
-
-        return new Result {
-            Servers = candidates,
-            Key = key,
-            Transport = obj["transport"]?.GetValue<string>() ?? "ws",
-            WsPath = obj["wsPath"]?.GetValue<string>() ?? "/vpn",
-            Tls = obj["tls"]?.GetValue<bool>() ?? true,
-            Name = obj["name"]?.GetValue<string>() ?? "",
-            ExpiresAt = obj["expiresAt"]?.GetValue<string>() ?? "",
-            NetworkId = obj["networkId"]?.GetValue<string>() ?? "",
-            CoordUrl = obj["coordURL"]?.GetValue<string>() ?? obj["coordUrl"]?.GetValue<string>() ?? "",
-            Kind = obj["kind"]?.GetValue<string>() ?? ""
-        };
+        }
     }
 }

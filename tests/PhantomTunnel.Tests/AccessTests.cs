@@ -26,6 +26,23 @@ public class AccessTests(ServerFixture server)
         var again = await Assert.ThrowsAsync<JoinService.JoinException>(() =>
             JoinService.JoinAsync(server.Http, invite.Token, key.PublicKeyHex, DeviceId.LoadOrCreate()));
         Assert.Equal("Invite is invalid, expired, or already used", again.Message);
+        // A success status with a body that is not JSON is a failed join too.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            await ctx.Response.OutputStream.WriteAsync("<html>busy</html>"u8.ToArray());
+            ctx.Response.Close();
+        });
+        var bad = await Assert.ThrowsAsync<JoinService.JoinException>(() =>
+            JoinService.JoinAsync($"http://127.0.0.1:{port}", invite.Token, key.PublicKeyHex, "d"));
+        Assert.Equal("Join failed (HTTP 200)", bad.Message);
     }
 
     [Fact]
