@@ -250,9 +250,12 @@ namespace PhantomTunnel
         private void OnProcessExited(object? sender, EventArgs e)
         {
             // Exited fires on a ThreadPool thread. Disposing the Process here could race with the
-            // UI thread reading it, so all Process teardown stays on the UI thread.
+            // UI thread reading it, so all Process teardown stays on the UI thread. A process that
+            // is no longer the current one was already torn down by StopProcess, and its late exit
+            // must not touch the one started since.
             void finish()
             {
+                if (!ReferenceEquals(sender, _process)) return;
                 PollLogFile();
                 UsageHistory.CaptureFromStatsPort(StatsPort);
                 StopLogPolling();
@@ -302,11 +305,18 @@ namespace PhantomTunnel
                     FileShare.Read | FileShare.Write | FileShare.Delete);
                 if (fs.Length <= _logFileOffset) return;
                 fs.Seek(_logFileOffset, SeekOrigin.Begin);
-                using var reader = new StreamReader(fs);
+                // Only whole lines are read: a line the client is still writing waits for the next
+                // pass.
+                var bytes = new byte[fs.Length - _logFileOffset];
+                fs.ReadExactly(bytes);
+                int end = Array.LastIndexOf(bytes, (byte)'\n') + 1;
+                using var reader = new StreamReader(new MemoryStream(bytes, 0, end));
                 string? line;
-                while ((line = reader.ReadLine()) != null)
+                // A refusal stops the process and drops the log file; the lines after it are not
+                // read.
+                while (_logFilePath != null && (line = reader.ReadLine()) != null)
                     HandleLogLine(line);
-                _logFileOffset = fs.Length;
+                _logFileOffset += end;
             }
             catch (IOException) { }
         }
