@@ -90,15 +90,18 @@ sealed class BandwidthSampler
         int? port = _statsPort();
         // Still raises Sampled so listeners refresh when no port is available.
         if (port is null) { Sampled?.Invoke(this, EventArgs.Empty); return; }
-        // Each endpoint fails on its own; a failed request keeps the previous value.
-        try { Status = JsonSerializer.Deserialize<SessionStatus>(await _http.GetStringAsync($"http://127.0.0.1:{port}/status"), JsonOptions); } catch { }
+        // Each endpoint fails on its own; a failed request keeps the previous value. An answer that
+        // arrives after Stop is dropped, so a stopped sampler stays stopped.
+        try { var status = JsonSerializer.Deserialize<SessionStatus>(await _http.GetStringAsync($"http://127.0.0.1:{port}/status"), JsonOptions); if (!_timer.IsEnabled) return; Status = status; } catch { }
         try
         {
             var totals = JsonSerializer.Deserialize<BandwidthTotals>(await _http.GetStringAsync($"http://127.0.0.1:{port}/bandwidth"), JsonOptions);
+            if (!_timer.IsEnabled) return;
             if (totals is not null) { HasStats = true; Record(totals.BytesIn, totals.BytesOut, DateTime.UtcNow); }
         }
         catch { }
-        try { var usage = UsageHistory.Parse(await _http.GetStringAsync($"http://127.0.0.1:{port}/usage")); RawSites = usage.Sites ?? new(); NoteTalkers(RawSites); SessionSites = UsageHistory.AfterBaseline(RawSites); } catch { }
+        try { var usage = UsageHistory.Parse(await _http.GetStringAsync($"http://127.0.0.1:{port}/usage")); if (!_timer.IsEnabled) return; RawSites = usage.Sites ?? new(); NoteTalkers(RawSites); SessionSites = UsageHistory.AfterBaseline(RawSites); } catch { }
+        if (!_timer.IsEnabled) return;
         Sampled?.Invoke(this, EventArgs.Empty);
     }
 
@@ -119,6 +122,9 @@ sealed class BandwidthSampler
                 outSample = (totalOut - last.Item2) / elapsed;
                 ShiftAndAppend(InHistory, inSample);
                 ShiftAndAppend(OutHistory, outSample);
+                // A slot still owed to the last sample (its usage request failed) is taken now,
+                // empty, so Talkers keeps shifting with the rate history.
+                if (_needTalkerSlot) { Array.Copy(Talkers, 1, Talkers, 0, Talkers.Length - 1); Talkers[^1] = new List<string>(); }
                 _needTalkerSlot = true;
             }
         }
