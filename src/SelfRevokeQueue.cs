@@ -56,9 +56,14 @@ internal static class SelfRevokeQueue
     {
         var item = DeviceSigning.SelfRevokeProof();
         if (item == null) return;
-        var items = Pending();
-        if (!items.Contains(item)) items.Add(item);
-        Save(items);
+        // Read, change and write under one lock, so a delivery loop saving at the same time
+        // cannot drop the new proof.
+        lock (Gate)
+        {
+            var items = Pending();
+            if (!items.Contains(item)) items.Add(item);
+            Save(items);
+        }
     }
 
     public static void Deliver(TunnelConfig config)
@@ -79,9 +84,12 @@ internal static class SelfRevokeQueue
                     {
                         if (await SendAsync(config, item))
                         {
-                            var items = Pending();
-                            items.RemoveAll(i => i == item);
-                            Save(items);
+                            lock (Gate)
+                            {
+                                var items = Pending();
+                                items.RemoveAll(i => i == item);
+                                Save(items);
+                            }
                         }
                     }
                     if (Pending().Count == 0) return;
