@@ -35,9 +35,10 @@ public partial class LoginWindow : Window
         // user typed themselves.
         if (ServerBox.Text.Trim() != "api2.tunnel-host.example:8446") return;
         // A discovery URL in the config (stored from the server's config answer at sign-in, or set
-        // by hand, e.g. to a local test server) replaces the built-in one.
+        // by hand, e.g. to a local test server) replaces the built-in one. The built-in one is
+        // asked over HTTPS, so no one on the network path can put another server in the box.
         var discoveryUrl = string.IsNullOrWhiteSpace(_config.DiscoveryUrl)
-            ? "http://203.0.113.10:7070/v1/servers" : _config.DiscoveryUrl;
+            ? "https://203.0.113.10:7070/v1/servers" : _config.DiscoveryUrl;
         var discovered = await DiscoveryService.FetchFirstServerAsync(discoveryUrl, _config.Transport);
         if (discovered != null && ServerBox.Text.Trim() == "api2.tunnel-host.example:8446")
             ServerBox.Text = discovered;
