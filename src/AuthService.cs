@@ -346,23 +346,23 @@ public static class AuthService
 
         if (keyFirst)
         {
-            var url = BuildUrl(server, tls, authProxyPort, "/auth/v2/login");
-            var body = V2Body();
-            body["email"] = email;
-            body["password"] = password;
-            if (!string.IsNullOrEmpty(totpCode)) body["totpCode"] = totpCode;
-            if (!string.IsNullOrEmpty(sessionId)) body["sessionId"] = sessionId;
-            return await V2LoginAsync(url, body, tlsSkipVerify);
+            var v2url = BuildUrl(server, tls, authProxyPort, "/auth/v2/login");
+            var v2body = V2Body();
+            v2body["email"] = email;
+            v2body["password"] = password;
+            if (!string.IsNullOrEmpty(totpCode)) v2body["totpCode"] = totpCode;
+            if (!string.IsNullOrEmpty(sessionId)) v2body["sessionId"] = sessionId;
+            return await V2LoginAsync(v2url, v2body, tlsSkipVerify);
         }
 
-        var url2 = BuildUrl(server, tls, authProxyPort, "/auth/login");
-        var body2 = new JsonObject { ["email"] = email, ["password"] = password, ["apiKey"] = "YOUR_API_KEY" };
-        if (!string.IsNullOrEmpty(totpCode)) body2["totpCode"] = totpCode;
-        if (!string.IsNullOrEmpty(sessionId)) body2["sessionId"] = sessionId;
+        var url = BuildUrl(server, tls, authProxyPort, "/auth/login");
+        var body = new JsonObject { ["email"] = email, ["password"] = password, ["apiKey"] = "YOUR_API_KEY" };
+        if (!string.IsNullOrEmpty(totpCode)) body["totpCode"] = totpCode;
+        if (!string.IsNullOrEmpty(sessionId)) body["sessionId"] = sessionId;
 
         using var client = HttpClientFor(tlsSkipVerify);
         HttpResponseMessage resp;
-        try { resp = await client.PostAsJsonAsync(url2, body2); }
+        try { resp = await client.PostAsJsonAsync(url, body); }
         catch (Exception e) { throw new AuthException("Network error: " + e.Message); }
 
         var json = await ParseJsonSafe(resp);

@@ -312,9 +312,9 @@ public partial class SettingsWindow : Window
         c.SocksAddr = SocksAddrBox.Text.Trim();
         c.KeyHex = KeyHexBox.Password.Trim();
         c.Token = TokenBox.Password.Trim();
-        var apApText = AuthProxyPortBox.Text.Trim();
+        var authProxyPort = AuthProxyPortBox.Text.Trim();
         // An empty port is stored as null, not "".
-        c.AuthProxyPort = string.IsNullOrEmpty(apApText) ? null : apApText;
+        c.AuthProxyPort = string.IsNullOrEmpty(authProxyPort) ? null : authProxyPort;
         // Keeps the earlier value when nothing is selected.
         c.Transport = TagOf(TransportCombo) ?? c.Transport;
         c.Obfs = TagOf(ObfsCombo) ?? c.Obfs;
