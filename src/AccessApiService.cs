@@ -75,8 +75,7 @@ public static class AccessApiService
             if (payFrom == "entitlement" && !string.IsNullOrEmpty(ValidUntil))
                 return Loc.F("This invite will take {0} from your remaining VPN. Unused QR is restored.", Find(skuId).Title);
             if (IsFree) return Loc.T("Sharing is free on this server.");
-            var s = Find(skuId).PriceMinor;
-            return Loc.F("This invite will hold {0}. Balance: {1}. Unused QR is refunded.", FormatMinor(s, Currency), FormatMinor(BalanceMinor, Currency));
+            return Loc.F("This invite will hold {0}. Balance: {1}. Unused QR is refunded.", FormatMinor(Find(skuId).PriceMinor, Currency), FormatMinor(BalanceMinor, Currency));
         }
 
         /// <summary>Remaining VPN time ("Your VPN until {0}."). Empty validUntil means unlimited.</summary>
@@ -372,9 +371,9 @@ public static class AccessApiService
         /// Memory is updated first. Save swallows write failures, so the static values can differ
         /// from the file until the next successful Save.
         /// </summary>
-        public static void Set(string r, string u, string k)
+        public static void Set(string merchantRef, string url, string key)
         {
-            Ref = r; Url = u; Key = k;
+            Ref = merchantRef; Url = url; Key = key;
             Save();
         }
 
@@ -570,7 +569,6 @@ public static class AccessApiService
         if (deviceHeader != null)
             req.Headers.TryAddWithoutValidation("Phantom-Device", deviceHeader);
         HttpResponseMessage resp;
-        string json;
         try
         {
             // Only transport failures are wrapped here. HTTP error statuses are mapped below.
@@ -583,7 +581,7 @@ public static class AccessApiService
         var code = (int)resp.StatusCode;
         // The body is read before the status checks so that 402 can inspect its "error" field and
         // other non-2xx codes can include it in the message.
-        json = await resp.Content.ReadAsStringAsync();
+        var json = await resp.Content.ReadAsStringAsync();
         if (code == 401)
             throw new AdminApiService.AdminException("Sign in with an account to share access");
         // 402 shares both the machine string and the generic insufficient-funds copy — route to the right message.

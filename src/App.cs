@@ -1,7 +1,5 @@
 using System.Windows;
 
-using PhantomTunnel;
-
 namespace PhantomTunnel;
 
 public partial class App : Application

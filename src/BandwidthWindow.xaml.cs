@@ -148,11 +148,10 @@ public partial class BandwidthWindow : Window
     /// slightly larger than the ring's peak size, so the ring grows inside it.
     private static Grid MakeDotHost(System.Windows.Media.Color c)
     {
-        const double radius = DotRadius;
         // Solid core.
         var core = new Ellipse
         {
-            Width = radius * 2, Height = radius * 2,
+            Width = DotRadius * 2, Height = DotRadius * 2,
             Fill = new System.Windows.Media.SolidColorBrush(c),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -161,12 +160,12 @@ public partial class BandwidthWindow : Window
         // core-size to three times that.
         var ring = new Ellipse
         {
-            Width = radius * 2, Height = radius * 2,
+            Width = DotRadius * 2, Height = DotRadius * 2,
             Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x73, c.R, c.G, c.B)),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
         };
-        var growth = new DoubleAnimation(radius * 2, radius * 6, TimeSpan.FromSeconds(1.1))
+        var growth = new DoubleAnimation(DotRadius * 2, DotRadius * 6, TimeSpan.FromSeconds(1.1))
         {
             AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever,
         };
@@ -431,7 +430,7 @@ public partial class BandwidthWindow : Window
         }
         else
         {
-            var highlight = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x48, 76, 175, 125));
+            var highlight = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x48, ColorIn.R, ColorIn.G, ColorIn.B));
             foreach (var site in sites)
             {
                 UsageList.Items.Add(new ListBoxItem
@@ -550,7 +549,7 @@ public partial class BandwidthWindow : Window
     /// Keeps the "current" dots from overlapping when the two rates are close
     /// in value: spreads them around their midpoint and keeps them inside
     /// [top, bottom], preserving which one sits higher.
-    private static System.ValueTuple<double, double> SeparateDots(
+    private static (double, double) SeparateDots(
         double inY, double outY, double radius, double top, double bottom)
     {
         // With DotRadius 3 the dots need 7 px between centers. For example, inY = 50 and outY = 52

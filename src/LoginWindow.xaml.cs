@@ -29,7 +29,7 @@ public partial class LoginWindow : Window
     /// The server box is checked again after the fetch, so an address typed while the request was
     /// pending is kept.
     /// </summary>
-    private async System.Threading.Tasks.Task TryDiscoverServerAsync()
+    private async Task TryDiscoverServerAsync()
     {
         // Only switch from the built-in bootstrap default — never override a server the
         // user typed themselves.
@@ -44,7 +44,7 @@ public partial class LoginWindow : Window
             ServerBox.Text = discovered;
     }
 
-    private async System.Threading.Tasks.Task TryAutofillPasswordAsync(string email)
+    private async Task TryAutofillPasswordAsync(string email)
     {
         var cached = await CredentialStore.TryLoadAsync(email);
         // The password is filled in only if the email box still holds the address it was looked up
@@ -125,7 +125,7 @@ public partial class LoginWindow : Window
             // A saved network choice that the server no longer offers falls back to
             // the default — otherwise the client sends an id the server rejects.
             if (!string.IsNullOrEmpty(_config.NetworkId) &&
-                System.Linq.Enumerable.All(config.Networks, n => n.Id != _config.NetworkId))
+                config.Networks.All(n => n.Id != _config.NetworkId))
                 _config.NetworkId = "";
             // Config and credentials are saved only after both requests succeed, so a failed
             // sign-in writes nothing to disk.
@@ -220,7 +220,7 @@ public partial class LoginWindow : Window
             // A saved network choice that the server no longer offers falls back to
             // the default — otherwise the client sends an id the server rejects.
             if (!string.IsNullOrEmpty(_config.NetworkId) &&
-                System.Linq.Enumerable.All(config.Networks, n => n.Id != _config.NetworkId))
+                config.Networks.All(n => n.Id != _config.NetworkId))
                 _config.NetworkId = "";
             ConfigStore.Save(_config);
 
