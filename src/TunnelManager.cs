@@ -266,7 +266,6 @@ namespace PhantomTunnel
                 StatsPort = null;
                 AssignedCidr = "";
                 OverlayCidrs.Clear();
-                OverlayCidrs.Clear();
                 Gateway = "";
                 if (!_intentionalDisconnect)
                 {
