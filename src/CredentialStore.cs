@@ -21,7 +21,7 @@ internal static class CredentialStore
         try
         {
             if (!Read().TryGetValue(Key(email), out var sealedText)) return null;
-            return (string?)Encoding.UTF8.GetString(ProtectedData.Unprotect(
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(
                 Convert.FromBase64String(sealedText), Entropy, DataProtectionScope.CurrentUser));
         }
         catch (Exception) { return null; }

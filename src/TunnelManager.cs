@@ -326,7 +326,7 @@ namespace PhantomTunnel
         {
             string? token = TakeRenewedToken(TokenHandoverPath());
             if (string.IsNullOrEmpty(token)) return;
-            _config.Token = token!;
+            _config.Token = token;
             ConfigStore.Save(_config);
             LogLineReceived?.Invoke(this, "✓ token renewed");
         }
@@ -344,8 +344,8 @@ namespace PhantomTunnel
             try
             {
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
-                string token = File.ReadAllText(path!).Trim();
-                File.Delete(path!);
+                string token = File.ReadAllText(path).Trim();
+                File.Delete(path);
                 return string.IsNullOrEmpty(token) ? null : token;
             }
             catch { return null; }
@@ -361,7 +361,7 @@ namespace PhantomTunnel
                     line.Substring(handoverIdx + "TOKEN_RENEWED_FILE ".Length).Trim());
                 if (!string.IsNullOrEmpty(handed))
                 {
-                    _config.Token = handed!;
+                    _config.Token = handed;
                     ConfigStore.Save(_config);
                 }
                 LogLineReceived?.Invoke(this, "✓ token renewed");
